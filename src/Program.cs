@@ -8,7 +8,9 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Any exception thrown while building or running the main form is shown in an error dialog

@@ -98,7 +98,7 @@ internal class SensorHub
                 mem ??= h;
                 // A memory node whose name lacks "Virtual" wins; otherwise the first memory node
                 // is returned.
-                if (!h.Name.Contains("Virtual", StringComparison.OrdinalIgnoreCase)) return h;
+                if (h.Name.IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) < 0) return h;
             }
         return mem;
     }
@@ -130,7 +130,7 @@ internal class SensorHub
 
     /// <summary>Hottest (or otherwise max) reading of <paramref name="type"/> whose sensor name
     /// does not contain <paramref name="excludeContains"/> (case-insensitive; null = no exclusion).</summary>
-    public static ISensor Max(IHardware hw, SensorType type, string excludeContains)
+    public static ISensor Max(IHardware hw, SensorType type, string excludeContains = null)
     {
         ISensor best = null;
         MaxInto(hw, type, excludeContains, ref best);
