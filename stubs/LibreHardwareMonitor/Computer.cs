@@ -1,5 +1,6 @@
 // Replacement of LibreHardwareMonitorLib (not served by the package registry here): builds the CPU,
-// memory, drive and network nodes from the Linux kernel's files under LHM_SYSROOT (default "/").
+// memory, drive and network nodes from the Linux kernel's files under LHM_SYSROOT (default "/");
+// Chips.cs adds the sensor chips.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,7 +8,7 @@ using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware;
 
-public class Computer : IComputer
+public partial class Computer : IComputer
 {
     private const double GB = 1024.0 * 1024 * 1024;
     private readonly List<IHardware> _hardware = new();
@@ -29,10 +30,12 @@ public class Computer : IComputer
     {
         var sys = new Sys(Environment.GetEnvironmentVariable("LHM_SYSROOT") ?? "/");
         _hardware.Clear();
-        if (IsCpuEnabled) AddCpu(sys);
-        if (IsMemoryEnabled) AddMemory(sys);
-        if (IsStorageEnabled) AddDrives(sys);
+        var cpu = IsCpuEnabled ? AddCpu(sys) : null;
+        var memory = IsMemoryEnabled ? AddMemory(sys) : null;
+        var drives = new Dictionary<string, Node>();
+        if (IsStorageEnabled) AddDrives(sys, drives);
         if (IsNetworkEnabled) AddAdapters(sys);
+        AddChips(sys, cpu, memory, drives);
     }
 
     public void Close() => _hardware.Clear();
@@ -106,14 +109,14 @@ public class Computer : IComputer
         return mem;
     }
 
-    private void AddDrives(Sys sys)
+    private void AddDrives(Sys sys, Dictionary<string, Node> drives)
     {
         foreach (var folder in sys.Folders("sys/block"))
         {
             var x = Path.GetFileName(folder);
             var block = "sys/block/" + x;
             if (x.StartsWith("loop") || x.StartsWith("ram") || x.StartsWith("zram") || !sys.Exists(block + "/device")) continue;
-            var drive = Add(new Node(sys.Text(block + "/device/model") ?? x, HardwareType.Storage, "storage", x));
+            var drive = drives[x] = Add(new Node(sys.Text(block + "/device/model") ?? x, HardwareType.Storage, "storage", x));
             var usedSpace = drive.Add("Used Space", SensorType.Load);
             var read = drive.Add("Data Read", SensorType.Data);
             var written = drive.Add("Data Written", SensorType.Data);

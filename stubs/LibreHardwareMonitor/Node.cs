@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware;
 
@@ -102,13 +103,16 @@ internal sealed class Sys
 
     public string[] Folders(string relative)
     {
-        try { return Directory.GetDirectories(PathOf(relative)); } catch { return new string[0]; }
+        try { return Directory.GetDirectories(PathOf(relative)).OrderBy(f => f, StringComparer.Ordinal).ToArray(); }
+        catch { return new string[0]; }
     }
 
     public double? Number(string relative) => Parse(Text(relative));
 
     public static double? Parse(string text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
+
+    public void Write(string relative, string text) => File.WriteAllText(PathOf(relative), text);
 
     public static string[] Fields(string line) => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 }

@@ -53,6 +53,28 @@ internal sealed class Rig : IDisposable
     public string Page(string tab, string part) =>
         All(Find<TabPage>(p => p.Text == tab)).OfType<Label>().Select(l => l.Text).First(t => t.Contains(part));
 
+    /// <summary>Overview card by its header: each caption with its value label.</summary>
+    public Dictionary<string, Label> Card(string header)
+    {
+        var labels = All(Find<Label>(l => l.Text.StartsWith(header)).Parent).OfType<Label>().Skip(1).ToList();
+        return Enumerable.Range(0, labels.Count / 2).ToDictionary(i => labels[2 * i].Text, i => labels[2 * i + 1]);
+    }
+
+    /// <summary>Presses <paramref name="button"/> on the next dialog that opens over the form.</summary>
+    public void Answer(string button)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form);
+            var press = dialog == null ? null : All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
+            if (press == null) return;
+            timer.Dispose();
+            press.PerformClick();
+        };
+        timer.Start();
+    }
+
     public void Dispose()
     {
         Form?.Close();

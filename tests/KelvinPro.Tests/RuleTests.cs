@@ -1,8 +1,10 @@
+using System.Drawing;
 using LibreHardwareMonitor.Hardware;
 
 namespace KelvinPro.Tests;
 
-/// <summary>The rules the jobs rest on: value formatting and the running statistics.</summary>
+/// <summary>The rules the jobs rest on: value formatting, the running statistics, the finders and the
+/// temperature colours.</summary>
 public class RuleTests
 {
     [Fact]
@@ -35,5 +37,46 @@ public class RuleTests
         t.ResetStats();
         t.Push(7);
         Assert.Equal((7f, 7f, 7f, Tracked.N), (t.Min, t.Max, t.Avg, t.HistCount));
+    }
+
+    [Fact]
+    public void FindGpuRanksNvidiaOverAmdOverIntelAndFindsNoneWithoutAGpu()
+    {
+        using var rig = new Rig().Write("sys/class/hwmon/hwmon0/name", "i915").Write("sys/class/hwmon/hwmon1/name", "amdgpu");
+        Assert.Equal(HardwareType.GpuAmd, new SensorHub().FindGpu().HardwareType);
+        rig.Write("sys/class/hwmon/hwmon2/name", "nouveau");
+        Assert.Equal(HardwareType.GpuNvidia, new SensorHub().FindGpu().HardwareType);
+        Directory.Delete(Path.Combine(rig.Root, "sys"), true);
+        Assert.Null(new SensorHub().FindGpu());
+    }
+
+    [Fact]
+    public void MaxWalksIntoSubHardwareAndSkipsNamesContainingTheExclusion()
+    {
+        using var rig = new Rig().Write("sys/class/hwmon/hwmon0/name", "nct6775")
+            .Write("sys/class/hwmon/hwmon0/temp1_input", "40000").Write("sys/class/hwmon/hwmon0/temp1_label", "SYSTIN")
+            .Write("sys/class/hwmon/hwmon0/temp2_input", "70000").Write("sys/class/hwmon/hwmon0/temp2_label", "CPU Hotspot");
+        var hub = new SensorHub();
+        hub.Update();
+        var board = hub.FindAll(HardwareType.Motherboard).Single();
+        Assert.Equal("CPU Hotspot", SensorHub.Max(board, SensorType.Temperature).Name);
+        Assert.Equal("SYSTIN", SensorHub.Max(board, SensorType.Temperature, "hotspot").Name);
+    }
+
+    [Fact]
+    public void CpuTemperatureTurnsWarnFromEightyAndCritFromNinety()
+    {
+        using var rig = new Rig().Write("proc/cpuinfo", "model name\t: Test CPU\n")
+            .Write("sys/class/hwmon/hwmon0/name", "coretemp").Write("sys/class/hwmon/hwmon0/temp1_input", "79900");
+        rig.Open();
+        var temp = rig.Card("Test CPU")["TEMP"];
+        var colours = new List<Color> { temp.ForeColor };
+        foreach (var milli in new[] { "80000", "90000" })
+        {
+            rig.Write("sys/class/hwmon/hwmon0/temp1_input", milli);
+            rig.Tick();
+            colours.Add(temp.ForeColor);
+        }
+        Assert.Equal(new[] { Theme.Text, Theme.Warn, Theme.Crit }, colours);
     }
 }
