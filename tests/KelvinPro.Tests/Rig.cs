@@ -5,7 +5,8 @@ using KelvinPro;
 
 namespace KelvinPro.Tests;
 
-/// <summary>A root tree of kernel files in a temporary folder (LHM_SYSROOT) and the MainForm built on it.</summary>
+/// <summary>A root tree of kernel files in a temporary folder (LHM_SYSROOT), WMI instance files in its
+/// folder wmi (WMI_REPOSITORY), and the MainForm built on them.</summary>
 internal sealed class Rig : IDisposable
 {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "kelvin-" + Guid.NewGuid().ToString("N"));
@@ -15,6 +16,7 @@ internal sealed class Rig : IDisposable
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("LHM_SYSROOT", Root);
+        Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Root, "wmi"));
     }
 
     public Rig Write(string relative, string text)
@@ -80,6 +82,7 @@ internal sealed class Rig : IDisposable
         Form?.Close();
         Form?.Dispose();
         Environment.SetEnvironmentVariable("LHM_SYSROOT", null);
+        Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
         try { Directory.Delete(Root, true); } catch { }
     }
 }
