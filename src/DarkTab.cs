@@ -45,8 +45,8 @@ internal class DarkTab : TabControl
                 g.FillRectangle(accent, new Rectangle(tab.X, tab.Bottom - 3, tab.Width, 3));
             }
 
-            TextRenderer.DrawText(g, TabPages[i].Text,
-                new Font(Theme.Ui, 9.5f, selected ? FontStyle.Bold : FontStyle.Regular),
+            using var font = new Font(Theme.Ui, 9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
+            TextRenderer.DrawText(g, TabPages[i].Text, font,
                 tab, selected ? Theme.Text : Theme.Sub,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }

@@ -652,7 +652,7 @@ internal class MainForm : Form
         // Tick.
         try
         {
-            var cT = cpu != null ? SensorHub.Sensor(cpu, SensorType.Temperature, "Core (Tctl/Tdie)") : null;
+            var cT = cpu != null ? SensorHub.Sensor(cpu, SensorType.Temperature, "Core (Tctl/Tdie)") ?? SensorHub.Max(cpu, SensorType.Temperature) : null;
             var cL = cpu != null ? SensorHub.Sensor(cpu, SensorType.Load, "CPU Total") : null;
             var cP = cpu != null ? SensorHub.Sensor(cpu, SensorType.Power, "Package") : null;
             var gT = gpu != null ? SensorHub.Sensor(gpu, SensorType.Temperature, "GPU Core") : null;
