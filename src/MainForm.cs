@@ -44,7 +44,7 @@ internal class MainForm : Form
         LoadAppIcon();
         BackColor = Theme.Bg;
         ForeColor = Theme.Text;
-        Font = new Font("Segoe UI", 9F);
+        Font = new Font(Theme.Ui, 9F);
         MinimumSize = new Size(760, 560);
         ClientSize = new Size(1000, 720);
         StartPosition = FormStartPosition.CenterScreen;
@@ -109,14 +109,14 @@ internal class MainForm : Form
         var title = new Label
         {
             Text = "KELVIN",
-            Font = new Font("Segoe UI", 15F, FontStyle.Bold),
+            Font = new Font(Theme.Ui, 15F, FontStyle.Bold),
             ForeColor = Theme.Text, AutoSize = true, Location = new Point(14, 9)
         };
         header.Controls.Add(title);
         var pro = new Label
         {
             Text = "PRO",
-            Font = new Font("Segoe UI", 15F, FontStyle.Bold),
+            Font = new Font(Theme.Ui, 15F, FontStyle.Bold),
             ForeColor = Theme.Cpu, AutoSize = true
         };
         header.Controls.Add(pro);
@@ -133,7 +133,7 @@ internal class MainForm : Form
         {
             AutoSize = false, TextAlign = ContentAlignment.MiddleRight,
             Dock = DockStyle.Right, Width = 320,
-            ForeColor = Theme.Sub, Font = new Font("Segoe UI", 8.5F)
+            ForeColor = Theme.Sub, Font = new Font(Theme.Ui, 8.5F)
         };
         header.Controls.Add(_status);
 
@@ -173,7 +173,7 @@ internal class MainForm : Form
         {
             AutoSize = false, Dock = DockStyle.Right, Width = 420,
             TextAlign = ContentAlignment.MiddleRight,
-            ForeColor = Theme.Sub, Font = new Font("Segoe UI", 8F),
+            ForeColor = Theme.Sub, Font = new Font(Theme.Ui, 8F),
             Padding = new Padding(0, 0, 10, 0)
         };
         panel.Controls.Add(_logLabel);
@@ -186,7 +186,7 @@ internal class MainForm : Form
         {
             Text = text, FlatStyle = FlatStyle.Flat,
             BackColor = Theme.Card, ForeColor = Theme.Text,
-            Font = new Font("Segoe UI", 8.5F),
+            Font = new Font(Theme.Ui, 8.5F),
             Location = new Point(x, 6), Size = new Size(110, 24)
         };
         b.FlatAppearance.BorderColor = Theme.Track;
@@ -206,7 +206,7 @@ internal class MainForm : Form
         tab.Controls.Add(scroll);
         _storageText = new Label
         {
-            AutoSize = true, Font = new Font("Consolas", 9.5F),
+            AutoSize = true, Font = new Font(Theme.Mono, 9.5F),
             ForeColor = Theme.Text
         };
         scroll.Controls.Add(_storageText);
@@ -289,7 +289,7 @@ internal class MainForm : Form
             BackColor = Theme.Card2, Padding = new Padding(10, 8, 8, 8)
         };
         tab.Controls.Add(scroll);
-        _networkText = new Label { AutoSize = true, Font = new Font("Consolas", 9.5F), ForeColor = Theme.Text };
+        _networkText = new Label { AutoSize = true, Font = new Font(Theme.Mono, 9.5F), ForeColor = Theme.Text };
         scroll.Controls.Add(_networkText);
         return tab;
     }
@@ -327,7 +327,7 @@ internal class MainForm : Form
         _manualFans = new CheckBox
         {
             Text = "Enable manual fan control (advanced)",
-            ForeColor = Theme.Text, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
+            ForeColor = Theme.Text, Font = new Font(Theme.Ui, 9.5F, FontStyle.Bold),
             AutoSize = true, Location = new Point(4, 6)
         };
         _manualFans.CheckedChanged += ManualFansChanged;
@@ -342,7 +342,7 @@ internal class MainForm : Form
         var warn = new Label
         {
             Text = "⚠  Fans set too low can overheat/damage hardware. Auto control is restored on exit.",
-            ForeColor = Theme.Warn, Font = new Font("Segoe UI", 8.5F),
+            ForeColor = Theme.Warn, Font = new Font(Theme.Ui, 8.5F),
             AutoSize = true, Location = new Point(180, 36)
         };
         top.Controls.Add(warn);
@@ -380,7 +380,7 @@ internal class MainForm : Form
             {
                 var nameLbl = RowLabel(f.Hardware.Name + " · " + f.Name, 14, y, 320, Theme.Text);
                 var rpm = RowLabel("—", 340, y, 110, Theme.Fan);
-                rpm.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
+                rpm.Font = new Font(Theme.Ui, 9.5F, FontStyle.Bold);
                 _fanList.Controls.Add(nameLbl);
                 _fanList.Controls.Add(rpm);
                 _fanRpms.Add(new KeyValuePair<ISensor, Label>(f, rpm));
@@ -411,7 +411,7 @@ internal class MainForm : Form
                 // first. A missing value becomes 0, and 137 would become 100.
                 slider.Value = Clamp((int)Math.Round((double)c.Value.GetValueOrDefault()));
                 var pct = RowLabel("—", 570, y, 60, Theme.Fan);
-                pct.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
+                pct.Font = new Font(Theme.Ui, 9.5F, FontStyle.Bold);
 
                 var row = new FanCtl { Sensor = c, Bar = slider, Pct = pct };
                 // Each handler captures its own row, so a slider writes only to its own sensor.
@@ -442,7 +442,7 @@ internal class MainForm : Form
         return new Label
         {
             Text = text, ForeColor = Theme.Fan,
-            Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), AutoSize = true, Location = new Point(6, y)
+            Font = new Font(Theme.Ui, 8.5F, FontStyle.Bold), AutoSize = true, Location = new Point(6, y)
         };
     }
 
@@ -450,7 +450,7 @@ internal class MainForm : Form
     {
         return new Label
         {
-            Text = text, ForeColor = c, Font = new Font("Segoe UI", 9F),
+            Text = text, ForeColor = c, Font = new Font(Theme.Ui, 9F),
             AutoSize = false, Location = new Point(x, y), Size = new Size(w, 22),
             TextAlign = ContentAlignment.MiddleLeft
         };
@@ -753,7 +753,7 @@ internal class MainForm : Form
 
         var header = new Label
         {
-            Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
+            Dock = DockStyle.Fill, Font = new Font(Theme.Ui, 9.5F, FontStyle.Bold),
             ForeColor = accent, Text = "—", TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true
         };
         col.Controls.Add(header, 0, 0);
@@ -775,7 +775,7 @@ internal class MainForm : Form
             var cap = new Label
             {
                 Text = captions[i].ToUpperInvariant(), Dock = DockStyle.Fill,
-                Font = new Font("Segoe UI", 7.5F), ForeColor = Theme.Sub,
+                Font = new Font(Theme.Ui, 7.5F), ForeColor = Theme.Sub,
                 AutoSize = false, Margin = new Padding(0),
                 TextAlign = ContentAlignment.BottomLeft
             };
@@ -811,7 +811,7 @@ internal class MainForm : Form
         var header = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Theme.Bg };
         var hdr = new Label
         {
-            Dock = DockStyle.Fill, Font = new Font("Consolas", 9F, FontStyle.Bold), ForeColor = Theme.Sub,
+            Dock = DockStyle.Fill, Font = new Font(Theme.Mono, 9F, FontStyle.Bold), ForeColor = Theme.Sub,
             Text = PadCols("SENSOR", "CURRENT", "MIN", "MAX", "AVG")
         };
         header.Controls.Add(hdr);
@@ -829,7 +829,7 @@ internal class MainForm : Form
 
         _allSensors = new Label
         {
-            AutoSize = true, Font = new Font("Consolas", 9F), ForeColor = Theme.Text,
+            AutoSize = true, Font = new Font(Theme.Mono, 9F), ForeColor = Theme.Text,
             Location = new Point(0, 0)
         };
         scroll.Controls.Add(_allSensors);
