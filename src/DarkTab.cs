@@ -26,9 +26,8 @@ internal class DarkTab : TabControl
 
         if (SelectedTab != null)
         {
-            var page = DisplayRectangle;
             using var fill = new SolidBrush(Theme.Bg);
-            g.FillRectangle(fill, page);
+            g.FillRectangle(fill, DisplayRectangle);
         }
 
         for (int i = 0; i < TabCount; i++)

@@ -409,7 +409,7 @@ internal class MainForm : Form
                 };
                 // TrackBar rejects a Value outside Minimum..Maximum, so the reading is clamped
                 // first. A missing value becomes 0, and 137 would become 100.
-                slider.Value = Clamp((int)Math.Round((double)c.Value.GetValueOrDefault()));
+                slider.Value = Clamp((int)Math.Round(c.Value.GetValueOrDefault()));
                 var pct = RowLabel("—", 570, y, 60, Theme.Fan);
                 pct.Font = new Font(Theme.Ui, 9.5F, FontStyle.Bold);
 
@@ -668,12 +668,11 @@ internal class MainForm : Form
             foreach (var f in fans)
                 if (f.Value.HasValue && (topFan == null || f.Value.Value > topFan.Value.Value)) topFan = f;
 
-            var nics = _hub.FindAll(HardwareType.Network);
             ISensor? dl = null, ul = null;
             // best starts below zero, so the first adapter is taken even when every adapter reads
             // 0 or has no download sensor. Upload always comes from the same adapter as download.
             float best = -1f;
-            foreach (var n in nics)
+            foreach (var n in _hub.FindAll(HardwareType.Network))
             {
                 var d = SensorHub.Sensor(n, SensorType.Throughput, "Download Speed");
                 float v = (d != null && d.Value.HasValue) ? d.Value.Value : 0f;
@@ -926,8 +925,7 @@ internal class MainForm : Form
         _quick.Header.Text = "System";
         _quick.Value[0].Text = totalPower > 0f ? totalPower.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " W" : "—";
 
-        var topFan = TopFan();
-        _quick.Value[1].Text = Theme.Format(topFan);
+        _quick.Value[1].Text = Theme.Format(TopFan());
 
         ActiveNet(out var nDown, out var nUp);
         _quick.Value[2].Text = Theme.Format(nDown);
