@@ -1,6 +1,5 @@
 using System.Management;
 using LibreHardwareMonitor.Hardware;
-using WinFormsApp = System.Windows.Forms.Application;
 
 namespace KelvinPro;
 
@@ -604,7 +603,7 @@ internal class MainForm : Form
         if (_logging) { StopLogging(); return; }
         try
         {
-            string file = Path.Combine(WinFormsApp.StartupPath,
+            string file = Path.Combine(Application.StartupPath,
                 "KelvinPro-log-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".csv");
             // false overwrites any existing file. The timestamp, to the second, gives each start
             // of logging its own file.
