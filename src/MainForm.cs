@@ -821,8 +821,8 @@ internal class MainForm : Form
             Padding = new Padding(8, 6, 8, 8)
         };
         tab.Controls.Add(scroll);
-        // The scroll panel is brought to the front for the same reason: it fills the space left
-        // below the column header instead of sliding under it.
+        // Bringing the scroll panel to the front makes it dock after the header, so it fills the
+        // space left below the column header instead of sliding under it.
         scroll.BringToFront();
 
         _allSensors = new Label
